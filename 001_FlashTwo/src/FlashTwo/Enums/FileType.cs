@@ -1,0 +1,8 @@
+namespace FlashTwo.Enums
+{
+    public enum FileType
+    {
+        Firmware, 
+        BootLoader,
+    }
+}

@@ -1,0 +1,8 @@
+namespace RecoveryFlash.Enums;
+
+public enum ButtonUpdate
+{
+    Firmware,
+
+    BootLoader
+}
