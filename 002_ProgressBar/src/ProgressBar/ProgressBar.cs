@@ -49,6 +49,14 @@ namespace ProgressBar
             }
         }
 
+        /// <summary>
+        /// Закрывает окно по окончании записи, не спрашивая об остановке
+        /// </summary>
+        public void BarClose()
+        {
+            FormClosing -= ProgressBar_FormClosing;
+            Close();
+        }
 
         /// <summary>
         /// Обработчик для события закрытия формы

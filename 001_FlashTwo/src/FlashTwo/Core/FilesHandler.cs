@@ -85,7 +85,7 @@ namespace FlashTwo.Core
                 return null;
             }
 
-            if (recoveryItem.mainName == this.GetShortName(BinFirmware, 0x1a0))
+            if (recoveryItem.mainName == this.GetShortName(BinFirmware, 0x1e0))
             {
                 var infoFirmware = this.GetInfoFile(BinFirmware, recoveryItem.mainFormName);
                 var FileI = new RecoveryFlash.Property.FileItem(FileType.Firmware, infoFirmware.version, infoFirmware.time, BitConverter.ToString(calculatedMd5Firm).Replace("-", string.Empty).ToLower(), BinFirmware);
@@ -98,7 +98,7 @@ namespace FlashTwo.Core
                 this.files.Add(FileI);
             }
 
-            if (recoveryItem.bootName == this.GetShortName(BinFirmware, 0x1a0))
+            if (recoveryItem.bootName == this.GetShortName(BinFirmware, 0x1e0))
             {
                 var infoFirmware = this.GetInfoFile(BinFirmware, recoveryItem.bootFormName);
                 var FileI = new RecoveryFlash.Property.FileItem(FileType.BootLoader, infoFirmware.version, infoFirmware.time, BitConverter.ToString(calculatedMd5Firm).Replace("-", string.Empty).ToLower(), BinFirmware);

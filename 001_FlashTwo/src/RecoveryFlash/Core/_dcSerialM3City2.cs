@@ -97,7 +97,7 @@ public class СdcM3City2
     /// </summary>
     public void OpenDevices(object sender = null, EventArgs e = null)
     {
-        serialDevices = DeviceList.Local.GetDevices(DeviceTypes.HumanInterface)
+        serialDevices = DeviceList.Local.GetDevices(DeviceTypes.Hid)
             .FirstOrDefault(x => x.GetElement(vidHex, pidHex));
 
         if (serialDevices != null)

@@ -7,21 +7,22 @@ namespace RecoveryFlash.Helper;
 public static class GetDeviceHid
 {
     /// <summary>
-    /// HidSharp's Device does not expose the raw device id publicly, so the private _deviceID field
-    /// is read through reflection, walking up the base types.
+    /// HidSharp's Device does not expose the raw device id publicly, so the private _id field, where
+    /// the Windows HID device keeps HID\VID_xxxx&amp;PID_yyyy\…, is read through reflection, walking up
+    /// the base types.
     /// </summary>
     public static bool GetElement(this Device device, int VendorId, int ProductId)
     {
         if (device != null)
         {
-            // Проверяем, есть ли у Device поле _deviceID через рефлексию
+            // Проверяем, есть ли у Device поле _id через рефлексию
             var type = device.GetType();
             FieldInfo deviceIdField = null;
 
             // Попробуем найти это поле в текущем классе или базовых классах
             while (type != null)
             {
-                deviceIdField = type.GetField("_deviceID", BindingFlags.NonPublic | BindingFlags.Instance);
+                deviceIdField = type.GetField("_id", BindingFlags.NonPublic | BindingFlags.Instance);
                 if (deviceIdField != null)
 
                     break;
