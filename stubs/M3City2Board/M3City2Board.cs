@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Security.Cryptography;
 using HidSharp;
 
@@ -16,13 +15,8 @@ namespace M3City2Board
 
         public byte[] Memory { get; } = Enumerable.Repeat((byte)0xFF, 1 << 20).ToArray();
 
-        public byte[] CpuId { get; } = { 0x32, 0x00, 0x24, 0x00, 0x13, 0x51, 0x33, 0x30, 0x36, 0x38, 0x39, 0x31 };
-
-        public int BoardId { get; } = 6;
-
-        public int Revision { get; } = 2;
-
-        public int Type { get; } = 1;
+        // The reply to command 1: CPU id (12 bytes), board id 6 and revision 2 (u16), type 1.
+        private static readonly byte[] Info = { 0x32, 0x00, 0x24, 0x00, 0x13, 0x51, 0x33, 0x30, 0x36, 0x38, 0x39, 0x31, 6, 0, 2, 0, 1 };
 
         public override string DevicePath => this._id;
 
@@ -45,12 +39,12 @@ namespace M3City2Board
         /// <summary>
         /// Answers one request (its payload, without the two length bytes) from the memory.
         /// </summary>
-        public byte[] Answer(byte[] request)
+        internal byte[] Answer(byte[] request)
         {
             var command = request[0];
             if (command == 1)
             {
-                return this.CpuId.Concat(new[] { (byte)this.BoardId, (byte)(this.BoardId >> 8), (byte)this.Revision, (byte)(this.Revision >> 8), (byte)this.Type }).ToArray();
+                return Info;
             }
 
             var address = request[1] | (request[2] << 8) | (request[3] << 16);
