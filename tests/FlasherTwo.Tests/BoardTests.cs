@@ -135,6 +135,23 @@ public class BoardTests
     }
 
     [Fact]
+    public async Task Write_Succeeds_WhileArrivalsReopenTheBoard()
+    {
+        this.device.OpenDevices();
+        var large = Firmware.Image(Firmware.Main, 6, 200000);
+        var write = Task.Run(() => new Flasher(large, RecoveryForm.FirmwareAddress, this.device).FirmwareStart(CancellationToken.None));
+
+        // As the arrival watcher does when any device is plugged in during the write
+        while (!write.IsCompleted)
+        {
+            this.device.OpenDevices();
+            Thread.Sleep(1);
+        }
+
+        Assert.True(await write);
+    }
+
+    [Fact]
     public async Task Write_WaitsWhileExpectationIsSet()
     {
         this.device.OpenDevices();

@@ -37,6 +37,7 @@ public class FilesTests : IDisposable
     [Fact]
     public async Task Server_ListsFirmwareAndBootLoader()
     {
+        await this.handler.GetFilesServerAsync();
         var files = await this.handler.GetFilesServerAsync();
 
         Assert.Equal(new[] { "Firmware M3CITY2.BIN ver 3", "BootLoader M3CITY2B.BIN ver 103" }, Shown(files));

@@ -63,7 +63,7 @@ namespace ProgressBar
         /// </summary>
         /// <param name="sender">Ссылка на структуру объекта, вызвавшего событие</param>
         /// <param name="e">Доп. информация о событии</param>
-        private async void ProgressBar_FormClosing(object? sender, FormClosingEventArgs e)
+        private void ProgressBar_FormClosing(object? sender, FormClosingEventArgs e)
         {
             // A local copy keeps one handler for both the before and after calls, even if
             // subscribers change meanwhile.
@@ -87,11 +87,7 @@ namespace ProgressBar
                 }
 
                 // Вызываем обработчик и ожидаем его выполнения
-                await Task.Run(() =>
-                {
-                    // The stop handler runs on a thread pool thread rather than the UI thread.
-                    StopWriteHandler?.Invoke();
-                });
+                StopWriteHandler?.Invoke();
 
                 e.Cancel = false;
             }

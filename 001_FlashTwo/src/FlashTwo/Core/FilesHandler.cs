@@ -55,6 +55,7 @@ namespace FlashTwo.Core
             {
                 var infoFirmware = this.GetInfoFile(BinFirmware, recoveryItem.mainFormName);
                 var FileI = new RecoveryFlash.Property.FileItem(FileType.Firmware, infoFirmware.version, infoFirmware.time, BitConverter.ToString(calculatedMd5Firm).Replace("-", string.Empty).ToLower(), BinFirmware);
+                this.files.RemoveAll(x => x.type == FileType.Firmware);
                 this.files.Add(FileI);
             }
 
@@ -62,6 +63,7 @@ namespace FlashTwo.Core
             {
                 var infoFirmware = this.GetInfoFile(BootFirmware, recoveryItem.bootFormName);
                 var FileI = new RecoveryFlash.Property.FileItem(FileType.BootLoader, infoFirmware.version, infoFirmware.time, BitConverter.ToString(calculatedMd5Rec).Replace("-", string.Empty).ToLower(), BootFirmware);
+                this.files.RemoveAll(x => x.type == FileType.BootLoader);
                 this.files.Add(FileI);
             }
 
@@ -160,7 +162,7 @@ namespace FlashTwo.Core
 
         public List<RecoveryFlash.Property.FileItem> GetInfoFileString(string file)
         {
-            using (BinaryReader reader = new BinaryReader(File.Open(file, FileMode.Open)))
+            using (BinaryReader reader = new BinaryReader(File.OpenRead(file)))
             {
                 byte[] BinFirmware = reader.ReadExt();
                 var recoveryItem = RecoveryFlash.Property.DeviceItems.GetItem(this.DeviceId);

@@ -78,7 +78,7 @@ namespace FlashTwo.Core
             try
             {
                 this._device = DeviceList.Local.GetHidDevices(vidHex, pidHex).FirstOrDefault();
-                _device.Open();
+                _device.Open().Dispose();
                 this._stream.GetFeature(cancel);
                 var cploid = string.Empty;
                 for (int i = 0; i <= 11; i++)

@@ -1,4 +1,5 @@
 using System.Management;
+using System.Runtime.CompilerServices;
 using System.Timers;
 using RecoveryFlash.Helper;
 using HidSharp;
@@ -93,7 +94,8 @@ public class СdcM3City2
     /// <summary>
     /// Called by the insert watcher on any device arrival, so it rescans for the first HID device
     /// matching the VID and PID. Failures while opening or querying are only logged, and UpdateOpen
-    /// is not raised in that case.
+    /// is not raised in that case. The previous stream is closed and replaced between two packets of
+    /// a running transfer, never inside one.
     /// </summary>
     public void OpenDevices(object sender = null, EventArgs e = null)
     {
@@ -104,8 +106,15 @@ public class СdcM3City2
         {
             try
             {
-                stream = serialDevices.Open();
-                byte[] data = SendPacketCom(new byte[] { 1 }, 200);
+                byte[] data;
+                // The same lock as SendPacketCom's
+                lock (this)
+                {
+                    stream?.Dispose();
+                    stream = serialDevices.Open();
+                    data = SendPacketCom(new byte[] { 1 }, 200);
+                }
+
                 (int id, int rev, string cpuId, int type) = infoM3(data);
                 UpdateBoard?.Invoke(id, rev, cpuId, type);
 
@@ -233,8 +242,10 @@ public class СdcM3City2
     /// <summary>
     /// Frames a request as a two-byte little-endian total length followed by the payload, then
     /// reads one reply framed the same way. Example: a one-byte command gives 3, 0, command. The
-    /// returned array drops the two length bytes.
+    /// returned array drops the two length bytes. One exchange at a time: a request and its reply
+    /// are never interleaved with another thread's.
     /// </summary>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private byte[] SendPacketCom(byte[] data, int timeout)
     {
         var bytesRead = 0;
