@@ -34,16 +34,16 @@ namespace FlashTwo.Core
             var recoveryItem = RecoveryFlash.Property.DeviceItems.GetItem(DeviceId);
             var BinFirmware = await client.GetByteArrayAsync(recoveryItem.firmware).ConfigureAwait(false);
             var BootFirmware = await client.GetByteArrayAsync(recoveryItem.recovery).ConfigureAwait(false);
-            var worldFirmware = this.GetWorldIsBin(BinFirmware, 0x1fc);
-            var worldReload = this.GetWorldIsBin(BootFirmware, 0x1fc);
-            var BinFirmwareFull = BinFirmware.Length == worldFirmware;
-            var BinBootFirmwareFull = BootFirmware.Length == worldReload;
+            var wordFirmware = this.GetWordFromBin(BinFirmware, 0x1fc);
+            var wordReload = this.GetWordFromBin(BootFirmware, 0x1fc);
+            var BinFirmwareFull = BinFirmware.Length == wordFirmware;
+            var BinBootFirmwareFull = BootFirmware.Length == wordReload;
             if (!BinFirmwareFull || !BinBootFirmwareFull)
             {
                 return null;
             }
-            byte[] fileToUpdateFirmware = this.RemoveLast20Bits(BinFirmware);
-            byte[] fileToUpdateBootFirmware = this.RemoveLast20Bits(BootFirmware);
+            byte[] fileToUpdateFirmware = this.RemoveLast20Bytes(BinFirmware);
+            byte[] fileToUpdateBootFirmware = this.RemoveLast20Bytes(BootFirmware);
             byte[] calculatedMd5Firm = this.CalculateMD5(fileToUpdateFirmware);
             byte[] calculatedMd5Rec = this.CalculateMD5(fileToUpdateBootFirmware);
             if (!this.CompareMd5WithFile(BinFirmware, BootFirmware, calculatedMd5Firm, calculatedMd5Rec))
@@ -54,7 +54,7 @@ namespace FlashTwo.Core
             if (recoveryItem.mainName == this.GetShortName(BinFirmware, 0x1e0))
             {
                 var infoFirmware = this.GetInfoFile(BinFirmware, recoveryItem.mainFormName);
-                var FileI = new RecoveryFlash.Property.FileItem(FileType.Firmware, infoFirmware.version, infoFirmware.time, BitConverter.ToString(calculatedMd5Firm).Replace("-", string.Empty).ToLower(), BinFirmware);
+                var FileI = new RecoveryFlash.Property.FileItem(FileType.Firmware, infoFirmware.name, infoFirmware.version, BitConverter.ToString(calculatedMd5Firm).Replace("-", string.Empty).ToLower(), BinFirmware);
                 this.files.RemoveAll(x => x.type == FileType.Firmware);
                 this.files.Add(FileI);
             }
@@ -62,7 +62,7 @@ namespace FlashTwo.Core
             if (recoveryItem.bootName == this.GetShortName(BootFirmware, 0x1e0))
             {
                 var infoFirmware = this.GetInfoFile(BootFirmware, recoveryItem.bootFormName);
-                var FileI = new RecoveryFlash.Property.FileItem(FileType.BootLoader, infoFirmware.version, infoFirmware.time, BitConverter.ToString(calculatedMd5Rec).Replace("-", string.Empty).ToLower(), BootFirmware);
+                var FileI = new RecoveryFlash.Property.FileItem(FileType.BootLoader, infoFirmware.name, infoFirmware.version, BitConverter.ToString(calculatedMd5Rec).Replace("-", string.Empty).ToLower(), BootFirmware);
                 this.files.RemoveAll(x => x.type == FileType.BootLoader);
                 this.files.Add(FileI);
             }
@@ -70,17 +70,17 @@ namespace FlashTwo.Core
             return this.files;
         }
 
-        public async Task<List<RecoveryFlash.Property.FileItem>> GetFileServerAsync(ButtonUpdate buttom)
+        public async Task<List<RecoveryFlash.Property.FileItem>> GetFileServerAsync(ButtonUpdate button)
         {
             var recoveryItem = RecoveryFlash.Property.DeviceItems.GetItem(DeviceId);
-            var BinFirmware = await client.GetByteArrayAsync(buttom == ButtonUpdate.Firmware ? recoveryItem.firmware : recoveryItem.recovery).ConfigureAwait(false);
-            var worldFirmware = this.GetWorldIsBin(BinFirmware, 0x1fc);
-            var BinBootFirmwareFull = BinFirmware.Length == worldFirmware;
+            var BinFirmware = await client.GetByteArrayAsync(button == ButtonUpdate.Firmware ? recoveryItem.firmware : recoveryItem.recovery).ConfigureAwait(false);
+            var wordFirmware = this.GetWordFromBin(BinFirmware, 0x1fc);
+            var BinBootFirmwareFull = BinFirmware.Length == wordFirmware;
             if (!BinBootFirmwareFull)
             {
                 return null;
             }
-            byte[] fileToUpdateFirmware = this.RemoveLast20Bits(BinFirmware);
+            byte[] fileToUpdateFirmware = this.RemoveLast20Bytes(BinFirmware);
             byte[] calculatedMd5Firm = this.CalculateMD5(fileToUpdateFirmware);
             if (!this.CompareMd5WithFile(BinFirmware, calculatedMd5Firm))
             {
@@ -90,51 +90,51 @@ namespace FlashTwo.Core
             if (recoveryItem.mainName == this.GetShortName(BinFirmware, 0x1e0))
             {
                 var infoFirmware = this.GetInfoFile(BinFirmware, recoveryItem.mainFormName);
-                var FileI = new RecoveryFlash.Property.FileItem(FileType.Firmware, infoFirmware.version, infoFirmware.time, BitConverter.ToString(calculatedMd5Firm).Replace("-", string.Empty).ToLower(), BinFirmware);
+                var FileI = new RecoveryFlash.Property.FileItem(FileType.Firmware, infoFirmware.name, infoFirmware.version, BitConverter.ToString(calculatedMd5Firm).Replace("-", string.Empty).ToLower(), BinFirmware);
                 try
                 {
                 this.files.Remove(this.files.FirstOrDefault(x => x.type.Equals(FileType.Firmware)));
                 }
                 catch{ }
-                this.Handler?.Invoke($"Файл {infoFirmware.version} успешно обновлен!");
+                this.Handler?.Invoke($"Файл {infoFirmware.name} успешно обновлен!");
                 this.files.Add(FileI);
             }
 
             if (recoveryItem.bootName == this.GetShortName(BinFirmware, 0x1e0))
             {
                 var infoFirmware = this.GetInfoFile(BinFirmware, recoveryItem.bootFormName);
-                var FileI = new RecoveryFlash.Property.FileItem(FileType.BootLoader, infoFirmware.version, infoFirmware.time, BitConverter.ToString(calculatedMd5Firm).Replace("-", string.Empty).ToLower(), BinFirmware);
+                var FileI = new RecoveryFlash.Property.FileItem(FileType.BootLoader, infoFirmware.name, infoFirmware.version, BitConverter.ToString(calculatedMd5Firm).Replace("-", string.Empty).ToLower(), BinFirmware);
                 try
                 {
                 this.files.Remove(this.files.FirstOrDefault(x => x.type.Equals(FileType.BootLoader)));
                 }
                 catch { }
-                this.Handler?.Invoke($"Файл {infoFirmware.version} успешно обновлен!");
+                this.Handler?.Invoke($"Файл {infoFirmware.name} успешно обновлен!");
                 this.files.Add(FileI);
             }
 
             return this.files;
         }
 
-        private (string version, string time) GetInfoFile(byte[] file, string filename)
+        private (string name, string version) GetInfoFile(byte[] file, string filename)
         {
             var version = (file[0x200] | (file[0x201] << 8)).ToString();
             return (filename, version);
         }
 
-        private uint GetWorldIsBin(byte[] fileBytes, uint adress)
+        private uint GetWordFromBin(byte[] fileBytes, uint address)
         {
             return
-                fileBytes[adress] |
-                ((uint)fileBytes[adress + 1] << 8) |
-                ((uint)fileBytes[adress + 2] << 16) |
-                ((uint)fileBytes[adress + 3] << 24);
+                fileBytes[address] |
+                ((uint)fileBytes[address + 1] << 8) |
+                ((uint)fileBytes[address + 2] << 16) |
+                ((uint)fileBytes[address + 3] << 24);
         }
 
-        private string GetShortName(byte[] file, uint adress)
+        private string GetShortName(byte[] file, uint address)
         {
             byte[] shortNameBytes = new byte[11];
-            Array.Copy(file, (long)adress, shortNameBytes, 0, 11);
+            Array.Copy(file, address, shortNameBytes, 0, 11);
 
             // Преобразуем байты в строку (имя файла) с кодировкой UTF-8
             string shortName = System.Text.Encoding.UTF8.GetString(shortNameBytes);
@@ -166,13 +166,13 @@ namespace FlashTwo.Core
             {
                 byte[] BinFirmware = reader.ReadExt();
                 var recoveryItem = RecoveryFlash.Property.DeviceItems.GetItem(this.DeviceId);
-                var worldFirmware = this.GetWorldIsBin(BinFirmware, 0x1fc);
-                var BinFirmwareFull = BinFirmware.Length == worldFirmware;
+                var wordFirmware = this.GetWordFromBin(BinFirmware, 0x1fc);
+                var BinFirmwareFull = BinFirmware.Length == wordFirmware;
                 if (!BinFirmwareFull)
                 {
                     return null;
                 }
-                byte[] fileToUpdateFirmware = this.RemoveLast20Bits(BinFirmware);
+                byte[] fileToUpdateFirmware = this.RemoveLast20Bytes(BinFirmware);
                 byte[] calculatedMd5Firm = this.CalculateMD5(fileToUpdateFirmware);
                 if (!this.CompareMd5WithFile(BinFirmware, calculatedMd5Firm))
                 {
@@ -183,12 +183,12 @@ namespace FlashTwo.Core
                 if (recoveryItem.bootName == nameFile)
                 {
                     var infoFirmware = this.GetInfoFile(BinFirmware, recoveryItem.bootFormName);
-                    var FileI = new RecoveryFlash.Property.FileItem(FileType.BootLoader, infoFirmware.version, infoFirmware.time, BitConverter.ToString(calculatedMd5Firm).Replace("-", string.Empty).ToLower(), BinFirmware);
+                    var FileI = new RecoveryFlash.Property.FileItem(FileType.BootLoader, infoFirmware.name, infoFirmware.version, BitConverter.ToString(calculatedMd5Firm).Replace("-", string.Empty).ToLower(), BinFirmware);
                     if (this.files.Count > 0)
                     {
                         if (this.files.FirstOrDefault(x => x.type == FileType.BootLoader) != null)
                         {
-                                this.Handler?.Invoke($"Файл {infoFirmware.version} успешно обновлен!");
+                                this.Handler?.Invoke($"Файл {infoFirmware.name} успешно обновлен!");
                             this.files.Remove(this.files.FirstOrDefault(x => x.type == FileType.BootLoader));
                         }
                     }
@@ -199,12 +199,12 @@ namespace FlashTwo.Core
                 if (recoveryItem.mainName == nameFile)
                 {
                     var infoFirmware = this.GetInfoFile(BinFirmware, recoveryItem.mainFormName);
-                    var FileI = new RecoveryFlash.Property.FileItem(FileType.Firmware, infoFirmware.version, infoFirmware.time, BitConverter.ToString(calculatedMd5Firm).Replace("-", string.Empty).ToLower(), BinFirmware);
+                    var FileI = new RecoveryFlash.Property.FileItem(FileType.Firmware, infoFirmware.name, infoFirmware.version, BitConverter.ToString(calculatedMd5Firm).Replace("-", string.Empty).ToLower(), BinFirmware);
                     if (this.files.Count > 0)
                     {
                         if (this.files.FirstOrDefault(x => x.type == FileType.Firmware) != null)
                         {
-                                this.Handler?.Invoke($"Файл {infoFirmware.version} успешно обновлен!");
+                                this.Handler?.Invoke($"Файл {infoFirmware.name} успешно обновлен!");
                             this.files.Remove(this.files.FirstOrDefault(x => x.type == FileType.Firmware));
                         }
                     }
@@ -216,10 +216,10 @@ namespace FlashTwo.Core
             return this.files;
         }
 
-        private byte[] RemoveLast20Bits(byte[] file)
+        private byte[] RemoveLast20Bytes(byte[] file)
         {
-            int bitsToRemove = 20;
-            int newSize = file.Count() - bitsToRemove;
+            int bytesToRemove = 20;
+            int newSize = file.Count() - bytesToRemove;
 
             byte[] result = new byte[newSize];
             Array.Copy(file, result, newSize);
