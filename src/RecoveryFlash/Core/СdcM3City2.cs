@@ -18,7 +18,7 @@ public class СdcM3City2
     private readonly ManagementEventWatcher insertWatcher;
     private readonly ManagementEventWatcher removeWatcher;
     private Timer packetTimer;
-    private Device serialDevices = null;
+    private Device device = null;
     private TaskCompletionSource<byte[]> responseTaskCompletionSource;
 
     public bool Expectation { get; set; }
@@ -87,7 +87,7 @@ public class СdcM3City2
     /// </summary>
     public void CloseDevices(object sender = null, EventArgs e = null)
     {
-        serialDevices = null;
+        device = null;
         UpdateOpen?.Invoke(false);
     }
 
@@ -99,10 +99,10 @@ public class СdcM3City2
     /// </summary>
     public void OpenDevices(object sender = null, EventArgs e = null)
     {
-        serialDevices = DeviceList.Local.GetDevices(DeviceTypes.Hid)
-            .FirstOrDefault(x => x.GetElement(vidHex, pidHex));
+        device = DeviceList.Local.GetDevices(DeviceTypes.Hid)
+            .FirstOrDefault(x => x.MatchesVidPid(vidHex, pidHex));
 
-        if (serialDevices != null)
+        if (device != null)
         {
             try
             {
@@ -111,7 +111,7 @@ public class СdcM3City2
                 lock (this)
                 {
                     stream?.Dispose();
-                    stream = serialDevices.Open();
+                    stream = device.Open();
                     data = SendPacketCom(new byte[] { 1 }, 200);
                 }
 
@@ -336,9 +336,8 @@ public class СdcM3City2
                         dataIndex += chunkSize;
                         length -= chunkSize;
 
-                        // PacketEndTimeout is 100 here and scales progress to a percentage.
-                        // Example: 512 of 1024 bytes gives 50.
-                        WriteHandler?.Invoke(dataIndex * PacketEndTimeout / data.Length);
+                        // Progress as a percentage. Example: 512 of 1024 bytes gives 50.
+                        WriteHandler?.Invoke(dataIndex * 100 / data.Length);
 
 
                         // Cancellation is checked only after an accepted chunk, so a chunk in

@@ -11,7 +11,7 @@ public static class GetDeviceHid
     /// the Windows HID device keeps HID\VID_xxxx&amp;PID_yyyy\…, is read through reflection, walking up
     /// the base types.
     /// </summary>
-    public static bool GetElement(this Device device, int VendorId, int ProductId)
+    public static bool MatchesVidPid(this Device device, int VendorId, int ProductId)
     {
         if (device != null)
         {
