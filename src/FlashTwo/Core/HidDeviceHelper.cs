@@ -72,21 +72,21 @@ namespace FlashTwo.Core
               
 
             }
-            var cancel = new byte[64];
-            cancel[0] = 1;
+            var packet = new byte[64];
+            packet[0] = 1;
 
             try
             {
                 this._device = DeviceList.Local.GetHidDevices(vidHex, pidHex).FirstOrDefault();
                 _device.Open().Dispose();
-                this._stream.GetFeature(cancel);
-                var cploid = string.Empty;
+                this._stream.GetFeature(packet);
+                var cpuId = string.Empty;
                 for (int i = 0; i <= 11; i++)
                 {
-                    cploid += cancel[i].ToString("X2");
+                    cpuId += packet[i].ToString("X2");
                 }
 
-                UpdateBoard?.Invoke(cancel[12] | (cancel[13] << 8), cancel[14] | (cancel[15] << 8), cploid, cancel[16]);
+                UpdateBoard?.Invoke(packet[12] | (packet[13] << 8), packet[14] | (packet[15] << 8), cpuId, packet[16]);
                 this.UpdateOpen?.Invoke(true);
                 
             }
@@ -104,9 +104,9 @@ namespace FlashTwo.Core
 
         #region HID COMMAND
 
-        public int CmdGetProtVer(out int protocholVersion)
+        public int CmdGetProtVer(out int protocolVersion)
         {
-            protocholVersion = 0;
+            protocolVersion = 0;
 
             if (this._stream == null)
             {
@@ -115,18 +115,18 @@ namespace FlashTwo.Core
 
             byte[] respBytes = new byte[64];
             int timeoutMilliseconds = 2000;
-            byte[] cancel = new byte[64];
-            cancel[0] = 1;
-            for (var i = 1; i < cancel.Length - 2; i++)
+            byte[] packet = new byte[64];
+            packet[0] = 1;
+            for (var i = 1; i < packet.Length - 2; i++)
             {
-                cancel[i] = 0;
+                packet[i] = 0;
             }
 
             try
             {
 
-                this._stream.Write(cancel, 0, cancel.Length);
-                Console.WriteLine($"Отправлено {cancel.Length} байт.");
+                this._stream.Write(packet, 0, packet.Length);
+                Console.WriteLine($"Отправлено {packet.Length} байт.");
                 
             }
             catch (Exception ex)
@@ -139,7 +139,7 @@ namespace FlashTwo.Core
 
                 if (this._stream.Read(respBytes, 0, respBytes.Length) > 0)
                 {
-                    protocholVersion = respBytes[2];
+                    protocolVersion = respBytes[2];
                     return 0;
                 }
             }
@@ -167,22 +167,22 @@ namespace FlashTwo.Core
 
             byte[] respBytes = new byte[64];
             int timeoutMilliseconds = 2000;
-            byte[] cancel = new byte[64];
-            cancel[0] = 1;
-            cancel[1] = 1;
-            for (var i = 2; i < cancel.Length - 2; i++)
+            byte[] packet = new byte[64];
+            packet[0] = 1;
+            packet[1] = 1;
+            for (var i = 2; i < packet.Length - 2; i++)
             {
-                cancel[i] = 0;
+                packet[i] = 0;
             }
-            ushort crc = CRC16.crc16_software(cancel, (ushort)(cancel.Length - 2));
-            cancel[62] = (byte)(crc & (0xff));
-            cancel[63] = (byte)((crc >> 8) & (0xff));
+            ushort crc = CRC16.crc16_software(packet, (ushort)(packet.Length - 2));
+            packet[62] = (byte)(crc & (0xff));
+            packet[63] = (byte)((crc >> 8) & (0xff));
 
             try
             {
 
-                this._stream.Write(cancel, 0, cancel.Length);
-                Console.WriteLine($"Отправлено {cancel.Length} байт.");
+                this._stream.Write(packet, 0, packet.Length);
+                Console.WriteLine($"Отправлено {packet.Length} байт.");
                 
             }
             catch (Exception ex)
@@ -229,24 +229,24 @@ namespace FlashTwo.Core
             int i_num = (length + 256 - 1) / 256;
             int adr_ptr = adr;
 
-            byte[] cancel;
+            byte[] packet;
             int pos = 0;
             for (int i = 0; i < i_num; i++)
             {
                 int len = (length > 256) ? 256 : length;
 
-                cancel = new byte[5];
-                cancel[0] = 5;
-                cancel[1] = (byte)(adr_ptr & (0xff));
-                cancel[2] = (byte)((adr_ptr >> 8) & (0xff));
-                cancel[3] = (byte)((adr_ptr >> 16) & (0xff));
-                cancel[4] = (byte)(len & (0xff));
+                packet = new byte[5];
+                packet[0] = 5;
+                packet[1] = (byte)(adr_ptr & (0xff));
+                packet[2] = (byte)((adr_ptr >> 8) & (0xff));
+                packet[3] = (byte)((adr_ptr >> 16) & (0xff));
+                packet[4] = (byte)(len & (0xff));
 
                 try
                 {
 
-                    this._stream.Write(cancel, 0, cancel.Length);
-                    Console.WriteLine($"Отправлено {cancel.Length} байт.");
+                    this._stream.Write(packet, 0, packet.Length);
+                    Console.WriteLine($"Отправлено {packet.Length} байт.");
                     this._stream.ReadTimeout = timeoutMilliseconds;
 
                     if (this._stream.Read(respBytes, 0, respBytes.Length) > 0)
@@ -291,24 +291,24 @@ namespace FlashTwo.Core
             int i_num = (length + 256 - 1) / 256;
             int adr_ptr = adr;
 
-            byte[] cancel;
+            byte[] packet;
             int pos = 0;
             for (int i = 0; i < i_num; i++)
             {
                 int len = (length > 256) ? 256 : length;
 
-                cancel = new byte[261];
-                cancel[0] = 8;
-                cancel[1] = (byte)(adr_ptr & (0xff));
-                cancel[2] = (byte)((adr_ptr >> 8) & (0xff));
-                cancel[3] = (byte)((adr_ptr >> 16) & (0xff));
-                cancel[4] = (byte)(len);
+                packet = new byte[261];
+                packet[0] = 8;
+                packet[1] = (byte)(adr_ptr & (0xff));
+                packet[2] = (byte)((adr_ptr >> 8) & (0xff));
+                packet[3] = (byte)((adr_ptr >> 16) & (0xff));
+                packet[4] = (byte)(len);
 
-                Array.Copy(data, pos, cancel, 5, len);
+                Array.Copy(data, pos, packet, 5, len);
 
                 try
                 {
-                    this._stream.Write(cancel, 0, cancel.Length);
+                    this._stream.Write(packet, 0, packet.Length);
                     this._stream.ReadTimeout = timeoutMilliseconds;
 
                     if (this._stream.Read(respBytes, 0, respBytes.Length) > 0)
@@ -373,20 +373,20 @@ namespace FlashTwo.Core
 
             byte[] respBytes = new byte[2];
             int timeoutMilliseconds = 2000;
-            byte[] cancel = new byte[7];
-            cancel[0] = 6;
-            cancel[1] = (byte)(adr & (0xff));
-            cancel[2] = (byte)((adr >> 8) & (0xff));
-            cancel[3] = (byte)((adr >> 16) & (0xff));
+            byte[] packet = new byte[7];
+            packet[0] = 6;
+            packet[1] = (byte)(adr & (0xff));
+            packet[2] = (byte)((adr >> 8) & (0xff));
+            packet[3] = (byte)((adr >> 16) & (0xff));
 
-            cancel[4] = (byte)(length & (0xff));
-            cancel[5] = (byte)((length >> 8) & (0xff));
-            cancel[6] = (byte)((length >> 16) & (0xff));
+            packet[4] = (byte)(length & (0xff));
+            packet[5] = (byte)((length >> 8) & (0xff));
+            packet[6] = (byte)((length >> 16) & (0xff));
 
             try
             {
 
-                this._stream.Write(cancel, 0, cancel.Length);
+                this._stream.Write(packet, 0, packet.Length);
                 this._stream.ReadTimeout = timeoutMilliseconds;
                 
 
@@ -417,20 +417,20 @@ namespace FlashTwo.Core
             }
             byte[] respBytes = new byte[17];
             int timeoutMilliseconds = 2000;
-            byte[] cancel = new byte[7];
-            cancel[0] = 3;
-            cancel[1] = (byte)(adr & (0xff));
-            cancel[2] = (byte)((adr >> 8) & (0xff));
-            cancel[3] = (byte)((adr >> 16) & (0xff));
+            byte[] packet = new byte[7];
+            packet[0] = 3;
+            packet[1] = (byte)(adr & (0xff));
+            packet[2] = (byte)((adr >> 8) & (0xff));
+            packet[3] = (byte)((adr >> 16) & (0xff));
 
-            cancel[4] = (byte)(length & (0xff));
-            cancel[5] = (byte)((length >> 8) & (0xff));
-            cancel[6] = (byte)((length >> 16) & (0xff));
+            packet[4] = (byte)(length & (0xff));
+            packet[5] = (byte)((length >> 8) & (0xff));
+            packet[6] = (byte)((length >> 16) & (0xff));
 
             try
             {
                 
-                this._stream.Write(cancel, 0, cancel.Length);
+                this._stream.Write(packet, 0, packet.Length);
                 this._stream.ReadTimeout = timeoutMilliseconds;
 
                 if (this._stream.Read(respBytes, 0, respBytes.Length) > 0)
@@ -461,17 +461,17 @@ namespace FlashTwo.Core
                 return -1;
             }
 
-             var cancel = new byte[16];
-            cancel[0] = 0x01;
+             var packet = new byte[16];
+            packet[0] = 0x01;
             
             try
             {
                 this._stream.ReadTimeout = 2000;
-                this._stream.GetFeature(cancel);
+                this._stream.GetFeature(packet);
                 Console.WriteLine("Feature Report успешно получен:");
-                for (int i = 0; i < cancel.Length; i++)
+                for (int i = 0; i < packet.Length; i++)
                 {
-                    Console.Write($"{cancel[i]:X2} ");
+                    Console.Write($"{packet[i]:X2} ");
                 }
 
             }
