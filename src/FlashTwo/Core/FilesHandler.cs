@@ -164,7 +164,7 @@ namespace FlashTwo.Core
         {
             using (BinaryReader reader = new BinaryReader(File.OpenRead(file)))
             {
-                byte[] BinFirmware = reader.ReadExt();
+                byte[] BinFirmware = reader.ReadAllBytes();
                 var recoveryItem = RecoveryFlash.Property.DeviceItems.GetItem(this.DeviceId);
                 var wordFirmware = this.GetWordFromBin(BinFirmware, 0x1fc);
                 var BinFirmwareFull = BinFirmware.Length == wordFirmware;

@@ -6,7 +6,7 @@ namespace FlashTwo.Extensions
         /// Rewinds the stream first, so the whole stream is returned no matter where its position
         /// was.
         /// </summary>
-        public static byte[] ReadExt(this BinaryReader reader)
+        public static byte[] ReadAllBytes(this BinaryReader reader)
         {
             reader.BaseStream.Position = 0;
             return reader.ReadBytes((int)reader.BaseStream.Length);
